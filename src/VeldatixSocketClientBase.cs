@@ -169,11 +169,11 @@ public abstract class VeldatixSocketClientBase : IVeldatixSocketClientBase, IDis
     {
         if (disposing && SocketClient != null)
         {
-            SocketClient.OnError += null;
-            SocketClient.OnConnected += null;
-            SocketClient.OnReconnected += null;
-            SocketClient.OnDisconnected += null;
-            SocketClient.DisconnectAsync();
+            ErrorEvent = null;
+            ConnectedEvent = null;
+            ReconnectedEvent = null;
+            DisconnectedEvent = null;
+            Task.Run(SocketClient.DisconnectAsync).Wait();
             SocketClient.Dispose();
 
             // Nulling makes a second Dispose call skip this block.

@@ -134,6 +134,7 @@ public class ClientTests : ILogEventSink, IDisposable
         Wait(() => connected == 1);
         client.Dispose();
         Wait(() => Logged("client namespace disconnect"));
+        Assert.Equal(0, disconnected);
         client.Dispose();
     }
 }
