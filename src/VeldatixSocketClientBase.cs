@@ -37,7 +37,7 @@ public abstract class VeldatixSocketClientBase : IVeldatixSocketClientBase, IDis
             },
             Transport = TransportProtocol.WebSocket,
             Reconnection = true,
-            ReconnectionDelay = (int)TimeSpan.FromSeconds(1).TotalMilliseconds,
+            ReconnectionDelay = TimeSpan.FromSeconds(1).TotalMilliseconds,
             ReconnectionDelayMax = (int)TimeSpan.FromSeconds(5).TotalMilliseconds,
             ConnectionTimeout = TimeSpan.FromSeconds(5),
             ReconnectionAttempts = 10,
