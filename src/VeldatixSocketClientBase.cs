@@ -44,8 +44,7 @@ public abstract class VeldatixSocketClientBase : IVeldatixSocketClientBase, IDis
             EIO = 3,
         };
 
-        var serializer = new NewtonsoftJsonSerializer();
-        SocketClient = new SocketIO(socketServer, options) { JsonSerializer = serializer };
+        SocketClient = new SocketIO(socketServer, options) { JsonSerializer = new NewtonsoftJsonSerializer() };
         SocketClient.OnAny(OnAny);
         SocketClient.OffAny(OffAny);
         SocketClient.OnDisconnected += (_, _) => OnDisconnected();
